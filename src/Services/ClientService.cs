@@ -28,7 +28,7 @@ public sealed class ClientService
         return new[]
         {
             configured,
-            TaldeRioEnvironmentService.Load().LocalClientPath,
+            Environment.ExpandEnvironmentVariables(TaldeRioEnvironmentService.Load().LocalClientPath),
             installRoot,
             @"C:\VeltaTor 4.6\CLIENT",
             @"C:\VeltaTor 4.6\CLIENT",

@@ -45,24 +45,23 @@ public sealed class ConfigurationService
         var env = TaldeRioEnvironmentService.Load();
 
         if (string.IsNullOrWhiteSpace(configuration.ClientPath) && !string.IsNullOrWhiteSpace(env.LocalClientPath))
-            configuration.ClientPath = env.LocalClientPath;
+            configuration.ClientPath = Environment.ExpandEnvironmentVariables(env.LocalClientPath);
         if (!string.IsNullOrWhiteSpace(env.PlatformApiUrl))
             configuration.PlatformApiUrl = env.PlatformApiUrl.TrimEnd('/');
         if (!string.IsNullOrWhiteSpace(env.ClientPackageUrl))
             configuration.ClientPackageUrl = env.ClientPackageUrl;
 
+        var platformHost = new Uri(configuration.PlatformApiUrl).Host;
         configuration.ActiveProfile = "LIVE";
-        configuration.HomeHost   = "203.0.113.10";
-        configuration.TestHost   = "203.0.113.10";
-        configuration.LiveHost   = "203.0.113.10";
+        configuration.HomeHost   = platformHost;
+        configuration.TestHost   = platformHost;
+        configuration.LiveHost   = platformHost;
         configuration.HomePort   = 2206;
         configuration.TestPort   = 2206;
         configuration.LivePort   = 2206;
-        configuration.PlatformApiUrl = "http://203.0.113.10:8188";
         if (string.IsNullOrWhiteSpace(configuration.BugPortalUrl))
             configuration.BugPortalUrl = "http://203.0.113.10:3000";
-        configuration.ClientPackageUrl = string.Empty;
-        configuration.ClientPatchManifestUrl = "http://203.0.113.10:8188/client/patch/manifest";
+        configuration.ClientPatchManifestUrl = configuration.PlatformApiUrl + "/client/patch/manifest";
         return configuration;
     }
     public void Save(LauncherConfiguration configuration) => File.WriteAllText(ConfigurationPath, JsonSerializer.Serialize(configuration, Options));
