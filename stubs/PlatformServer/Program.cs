@@ -124,9 +124,7 @@ app.MapGet("/client/manifest", () =>
         settings.InstalledMarker
     });
 });
-app.MapGet("/client/package", () => File.Exists(package)
-    ? Results.File(package, "application/zip", enableRangeProcessing: true)
-    : Results.NotFound());
+app.MapGet("/client/package", () => ServeFile(data, "client.zip"));
 
 app.Run();
 
