@@ -8,16 +8,17 @@
 // (launcher assets), launcher/ (launcher update files), patch/ (client patch files), client.zip.
 using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using TaldeRio.Launcher.Models;
+using TaldeRio.Launcher.Services;
 
 var app = WebApplication.CreateBuilder(args).Build();
 var data = Path.GetFullPath(app.Configuration["data"] ?? "data");
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 var registrations = new ConcurrentDictionary<string, Registration>();
 var usedCodes = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+var probe = new PlatformApiService();
 
 T? ReadJson<T>(string name) where T : class
 {
@@ -73,9 +74,9 @@ app.MapGet("/api/server/status", async () =>
     return new
     {
         Platform = true,
-        Login = await CanConnectAsync(settings.ServerHost, settings.LoginServerPort),
-        Chat = await CanConnectAsync(settings.ServerHost, settings.ChatServerPort),
-        Game = await CanConnectAsync(settings.ServerHost, settings.GameServerPort),
+        Login = await probe.ProbeTcpAsync(settings.ServerHost, settings.LoginServerPort),
+        Chat = await probe.ProbeTcpAsync(settings.ServerHost, settings.ChatServerPort),
+        Game = await probe.ProbeTcpAsync(settings.ServerHost, settings.GameServerPort),
         CheckedUtc = DateTime.UtcNow
     };
 });
@@ -146,21 +147,6 @@ static string Sha256(string path)
 {
     using var stream = File.OpenRead(path);
     return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-}
-
-static async Task<bool> CanConnectAsync(string host, int port)
-{
-    try
-    {
-        using var client = new TcpClient();
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-        await client.ConnectAsync(host, port, timeout.Token);
-        return true;
-    }
-    catch
-    {
-        return false;
-    }
 }
 
 sealed record Registration(string UserName, string Status);
