@@ -194,13 +194,15 @@ public sealed class ClientInstallerService
         CancellationToken cancellationToken)
     {
         // A partial file longer than the expected size cannot be a prefix of the package, so it is
-        // discarded and the download starts over.
+        // discarded and the download starts over; one of exactly that size goes to the hash check.
         var existingLength = File.Exists(partialPath) ? new FileInfo(partialPath).Length : 0L;
         if (expectedSize > 0 && existingLength > expectedSize)
         {
             TryDelete(partialPath);
             existingLength = 0;
         }
+        if (expectedSize > 0 && existingLength == expectedSize)
+            return;
 
         using var request = new HttpRequestMessage(HttpMethod.Get, packageUrl);
         if (existingLength > 0)

@@ -45,8 +45,8 @@ public sealed class ClientPatchService
             var target = ResolveSafeTarget(clientRoot, entry.Path);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
-            var fileIsCurrent = File.Exists(target);
-            if (fileIsCurrent && !string.IsNullOrWhiteSpace(entry.Sha256))
+            var fileIsCurrent = File.Exists(target) && !string.IsNullOrWhiteSpace(entry.Sha256);
+            if (fileIsCurrent)
             {
                 var fileInfo = new FileInfo(target);
                 fileIsCurrent = entry.Size < 0 || fileInfo.Length == entry.Size;

@@ -40,7 +40,7 @@ public sealed class LauncherUpdateService
         {
             throw new InvalidDataException("Launcher-Version im Update oder auf diesem PC ist ungültig.");
         }
-        if (remote <= current) return false;
+        if (Full(remote) <= Full(current)) return false;
 
         var files = manifest.Files;
         if (files.Count(x => x.Path.Equals(currentExeName, StringComparison.OrdinalIgnoreCase)) != 1)
@@ -65,41 +65,50 @@ public sealed class LauncherUpdateService
         Directory.CreateDirectory(staging);
         var total = Math.Max(1L, missing.Sum(x => Math.Max(0L, x.Size)));
         long received = 0;
-        foreach (var item in missing)
+        try
         {
-            token.ThrowIfCancellationRequested();
-            var tempPath = SafePath(staging, item.Path);
-            Directory.CreateDirectory(Path.GetDirectoryName(tempPath)!);
-            var fileUrl = string.IsNullOrWhiteSpace(item.Url) ? BuildFileUrl(baseUrl, item.Path) : baseUrl + item.Url;
-            using var file = await _http.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead, token);
-            file.EnsureSuccessStatusCode();
-            await using var source = await file.Content.ReadAsStreamAsync(token);
-            await using (var destination = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan))
+            foreach (var item in missing)
             {
-                var buffer = new byte[1024 * 1024];
-                long fileReceived = 0;
-                while (true)
+                token.ThrowIfCancellationRequested();
+                var tempPath = SafePath(staging, item.Path);
+                Directory.CreateDirectory(Path.GetDirectoryName(tempPath)!);
+                var fileUrl = string.IsNullOrWhiteSpace(item.Url) ? BuildFileUrl(baseUrl, item.Path) : baseUrl + item.Url;
+                using var file = await _http.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead, token);
+                file.EnsureSuccessStatusCode();
+                await using var source = await file.Content.ReadAsStreamAsync(token);
+                await using (var destination = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan))
                 {
-                    var count = await source.ReadAsync(buffer.AsMemory(), token);
-                    if (count == 0) break;
-                    await destination.WriteAsync(buffer.AsMemory(0, count), token);
-                    fileReceived += count;
-                    var done = received + fileReceived;
-                    progress?.Report(new LauncherUpdateProgress { Percent = Math.Min(99, done * 100.0 / total), DownloadedBytes = done, TotalBytes = total, Phase = "Launcher wird geladen: " + Path.GetFileName(item.Path) });
+                    var buffer = new byte[1024 * 1024];
+                    long fileReceived = 0;
+                    while (true)
+                    {
+                        var count = await source.ReadAsync(buffer.AsMemory(), token);
+                        if (count == 0) break;
+                        await destination.WriteAsync(buffer.AsMemory(0, count), token);
+                        fileReceived += count;
+                        var done = received + fileReceived;
+                        progress?.Report(new LauncherUpdateProgress { Percent = Math.Min(99, done * 100.0 / total), DownloadedBytes = done, TotalBytes = total, Phase = "Launcher wird geladen: " + Path.GetFileName(item.Path) });
+                    }
                 }
+                var info = new FileInfo(tempPath);
+                if (info.Length != item.Size) throw new InvalidDataException("Launcher-Dateigröße stimmt nicht: " + item.Path);
+                var hash = await HashAsync(tempPath, token);
+                if (!string.Equals(hash, item.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Launcher-Prüfsumme stimmt nicht: " + item.Path);
+                received += Math.Max(0, item.Size);
             }
-            var info = new FileInfo(tempPath);
-            if (info.Length != item.Size) throw new InvalidDataException("Launcher-Dateigröße stimmt nicht: " + item.Path);
-            var hash = await HashAsync(tempPath, token);
-            if (!string.Equals(hash, item.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Launcher-Prüfsumme stimmt nicht: " + item.Path);
-            received += Math.Max(0, item.Size);
+        }
+        catch
+        {
+            // Nothing staged is used after a failed or cancelled download, so the folder goes.
+            try { Directory.Delete(staging, true); } catch { }
+            throw;
         }
         progress?.Report(new LauncherUpdateProgress { Percent = 100, DownloadedBytes = total, TotalBytes = total, Phase = "Launcher-Update heruntergeladen." });
 
         var newExe = missing.SingleOrDefault(x => x.Path.Equals(currentExeName, StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidDataException("Das Launcher-Update enthält keine neue EXE.");
         var newInfo = FileVersionInfo.GetVersionInfo(SafePath(staging, newExe.Path));
-        if (!Version.TryParse(newInfo.FileVersion, out var newVersion) || newVersion != remote)
+        if (!Version.TryParse(newInfo.FileVersion, out var newVersion) || Full(newVersion) != Full(remote))
             throw new InvalidDataException("Die heruntergeladene Launcher-EXE passt nicht zur Manifest-Version.");
 
         var finalExe = SafePath(targetDir, newExe.Path);
@@ -120,20 +129,21 @@ public sealed class LauncherUpdateService
         sb.AppendLine(":replace");
         foreach (var item in missing)
         {
+            var label = SafeLabel(item.Path) + "_" + missing.IndexOf(item);
             var source = SafePath(staging, item.Path);
             var destination = SafePath(targetDir, item.Path);
             var dir = Path.GetDirectoryName(destination)!;
             sb.AppendLine($"if not exist \"{EscapeCmd(dir)}\" mkdir \"{EscapeCmd(dir)}\"");
             sb.AppendLine("set \"COPYTRIES=0\"");
-            sb.AppendLine($":copy_retry_{SafeLabel(item.Path)}");
+            sb.AppendLine($":copy_retry_{label}");
             sb.AppendLine($"copy /y \"{EscapeCmd(source)}\" \"{EscapeCmd(destination)}\" >nul");
             sb.AppendLine($"if not errorlevel 1 fc /b \"{EscapeCmd(source)}\" \"{EscapeCmd(destination)}\" >nul");
-            sb.AppendLine($"if not errorlevel 1 goto copy_ok_{SafeLabel(item.Path)}");
+            sb.AppendLine($"if not errorlevel 1 goto copy_ok_{label}");
             sb.AppendLine("timeout /t 1 /nobreak >nul");
             sb.AppendLine("set /a COPYTRIES+=1");
-            sb.AppendLine($"if %COPYTRIES% LSS 15 goto copy_retry_{SafeLabel(item.Path)}");
+            sb.AppendLine($"if %COPYTRIES% LSS 15 goto copy_retry_{label}");
             sb.AppendLine("exit /b 20");
-            sb.AppendLine($":copy_ok_{SafeLabel(item.Path)}");
+            sb.AppendLine($":copy_ok_{label}");
         }
         sb.AppendLine($"start \"\" \"{EscapeCmd(finalExe)}\"");
         sb.AppendLine($"rmdir /s /q \"{EscapeCmd(staging)}\" 2>nul");
@@ -161,6 +171,7 @@ public sealed class LauncherUpdateService
         var hash = await SHA256.HashDataAsync(file, token);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
+    private static Version Full(Version version) => new(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
     private static string EscapeCmd(string text) => text.Replace("\"", "\"\"");
     private static string SafeLabel(string text) => new string(text.Where(char.IsLetterOrDigit).Take(30).ToArray()) is { Length: > 0 } label ? label : "file";
 }

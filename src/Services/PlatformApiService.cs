@@ -28,7 +28,9 @@ public sealed class PlatformApiService
         });
         using (response)
         {
-            var result = await response.Content.ReadFromJsonAsync<ActivationRedeemResponse>();
+            ActivationRedeemResponse? result = null;
+            try { result = await response.Content.ReadFromJsonAsync<ActivationRedeemResponse>(); }
+            catch when (!response.IsSuccessStatusCode) { }
             // A failure status throws with the server message if one came back, otherwise with the
             // numeric HTTP code.
             if (!response.IsSuccessStatusCode) throw new InvalidOperationException(result?.Message ?? $"Freischaltung fehlgeschlagen: HTTP {(int)response.StatusCode}");
@@ -92,7 +94,9 @@ public sealed class PlatformApiService
                     Message = "Der alte Freigabeeintrag wurde im Plattformdienst nicht gefunden."
                 };
             }
-            var result = await response.Content.ReadFromJsonAsync<RegistrationStatusResponse>();
+            RegistrationStatusResponse? result = null;
+            try { result = await response.Content.ReadFromJsonAsync<RegistrationStatusResponse>(); }
+            catch when (!response.IsSuccessStatusCode) { }
             if (!response.IsSuccessStatusCode) throw new InvalidOperationException(result?.Message ?? $"Statusprüfung fehlgeschlagen: HTTP {(int)response.StatusCode}");
             return result ?? throw new InvalidOperationException("Status konnte nicht geladen werden.");
         }

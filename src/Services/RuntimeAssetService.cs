@@ -36,8 +36,9 @@ public static class RuntimeAssetService
             // A missing resource is skipped silently, and so is every other error below.
             if (resource is null) return;
             Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
+            using var input = resource.Stream;
             using var output = File.Create(targetPath);
-            resource.Stream.CopyTo(output);
+            input.CopyTo(output);
         }
         catch
         {

@@ -40,12 +40,13 @@ public static class TaldeRioEnvironmentService
     }
 
     /// <summary>
-    /// Walks up from the executable folder. A RELEASES folder wins and its parent is the root;
-    /// otherwise the parent of the first STUDIO, LAUNCHER or PLATFORMSERVER folder is used.
+    /// Walks up from the executable folder. A RELEASES folder anywhere above wins and its parent is
+    /// the root; otherwise the parent of the first STUDIO, LAUNCHER or PLATFORMSERVER folder is used.
     /// </summary>
     private static string GetRootPath()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        string? knownParent = null;
 
         while (directory is not null)
         {
@@ -58,12 +59,12 @@ public static class TaldeRioEnvironmentService
             {
                 // The fixed path applies only when no known folder name appears on the way to the
                 // drive root.
-                return directory.Parent?.FullName ?? @"C:\GARVAZO-Freunde 4.6";
+                knownParent ??= directory.Parent?.FullName ?? @"C:\GARVAZO-Freunde 4.6";
             }
 
             directory = directory.Parent;
         }
 
-        return @"C:\GARVAZO-Freunde 4.6";
+        return knownParent ?? @"C:\GARVAZO-Freunde 4.6";
     }
 }

@@ -24,6 +24,11 @@ public sealed class ClientTests(PlatformStub stub)
         await installer.InstallOrRepairAsync(PackageUrl, destination, progress, default);
         Assert.Contains(progress.Items, value => value.Phase == "Download wird fortgesetzt ...");
         Assert.Equal(100, progress.Items[^1].Percent);
+
+        // A part file that was complete when an earlier run stopped goes on to the hash check.
+        File.WriteAllBytes(stub.PartialDownload, stub.ClientZip);
+        await installer.InstallOrRepairAsync(PackageUrl, destination, null, default);
+        Assert.False(File.Exists(stub.PartialDownload));
     }
 
     [Fact]

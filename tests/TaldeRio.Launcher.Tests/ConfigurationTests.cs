@@ -44,4 +44,21 @@ public sealed class ConfigurationTests(PlatformStub stub)
             File.Delete(TaldeRioEnvironmentService.EnvironmentPath);
         }
     }
+
+    [Fact]
+    public void The_environment_beside_a_RELEASES_folder_wins_over_a_LAUNCHER_folder_inside_it()
+    {
+        var root = Path.Combine(stub.Root, "tree");
+        stub.Write("TaldeRio.Environment.json", """{ "PlatformApiUrl": "http://127.0.0.1:1" }""", root);
+        var baseDirectory = AppContext.BaseDirectory;
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(root, "RELEASES", "LAUNCHER") + "/");
+        try
+        {
+            Assert.Equal("http://127.0.0.1:1", TaldeRioEnvironmentService.Load().PlatformApiUrl);
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+        }
+    }
 }
