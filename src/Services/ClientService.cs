@@ -12,8 +12,8 @@ public sealed class ClientService
     {
         var value = (clientPath ?? "").Trim().Trim('"');
         if (File.Exists(value) && Path.GetFileName(value).Equals("garvazo.bin", StringComparison.OrdinalIgnoreCase)) return value;
-        var clientRoot = Path.Combine(value, "bin32", "garvazo.bin");
-        if (File.Exists(clientRoot)) return clientRoot;
+        var bin32Path = Path.Combine(value, "bin32", "garvazo.bin");
+        if (File.Exists(bin32Path)) return bin32Path;
         return Path.Combine(value, "garvazo.bin");
     }
 

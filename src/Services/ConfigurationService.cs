@@ -20,9 +20,9 @@ public sealed class ConfigurationService
 
         var appPath = Path.Combine(AppContext.BaseDirectory, "launcher.json");
         if (File.Exists(appPath)) { ConfigurationPath = appPath; return; }
-        var roaming = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TaldeRio", "Launcher");
-        Directory.CreateDirectory(roaming);
-        ConfigurationPath = Path.Combine(roaming, "launcher.json");
+        var localFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TaldeRio", "Launcher");
+        Directory.CreateDirectory(localFolder);
+        ConfigurationPath = Path.Combine(localFolder, "launcher.json");
     }
     public LauncherConfiguration Load()
     {

@@ -20,8 +20,8 @@ public sealed class LauncherUpdateService
         if (!response.IsSuccessStatusCode) return null;
         await using var stream = await response.Content.ReadAsStreamAsync(token);
         var manifest = await JsonSerializer.DeserializeAsync<LauncherUpdateManifest>(stream, _json, token);
-        var trimmed = manifest?.Version;
-        return string.IsNullOrWhiteSpace(trimmed) ? null : trimmed.Trim();
+        var version = manifest?.Version;
+        return string.IsNullOrWhiteSpace(version) ? null : version.Trim();
     }
 
     public async Task<bool> DownloadAndScheduleAsync(string platformBaseUrl, CancellationToken token, IProgress<LauncherUpdateProgress>? progress = null)
